@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -13,6 +14,8 @@ namespace updater
         public Form1()
         {
             InitializeComponent();
+            wc.DownloadProgressChanged += wc_DownloadProgressChanged;
+            wc.DownloadFileCompleted += Wc_DownloadFileCompleted;
         }
         private String[] txtContent;
         private WebClient wc = new WebClient();
@@ -26,13 +29,11 @@ namespace updater
             btnGetUpdate.Enabled = false;
             pbUpdate.Value = 0;
             pbUpdate.Visible = true;
-            wc.DownloadProgressChanged += wc_DownloadProgressChanged;
-            wc.DownloadFileCompleted += Wc_DownloadFileCompleted;
 
             ServicePointManager.Expect100Continue = true;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-            wc.DownloadFileAsync(new System.Uri("https://raw.githubusercontent.com/example-owner/AppsUpdate/main/Release.exe"),"Amouzesh_Update.exe");
+            wc.DownloadFileAsync(new System.Uri(ConfigurationManager.AppSettings["UpdateUrl"] + "Release.exe"),"Amouzesh_Update.exe");
 
         }
 
@@ -111,7 +112,7 @@ namespace updater
             ServicePointManager.Expect100Continue = true;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-            myWebClient.DownloadFile("https://raw.githubusercontent.com/example-owner/AppsUpdate/main/AmUp", "VerInfo.txt");
+            myWebClient.DownloadFile(ConfigurationManager.AppSettings["UpdateUrl"] + "AmUp", "VerInfo.txt");
 
             FileInfo fi = new FileInfo("VerInfo.txt");
             if(!fi.Exists || !(fi.Length > 0))
@@ -145,7 +146,7 @@ namespace updater
                 ServicePointManager.Expect100Continue = true;
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 txtLog.AppendText("\r\nبرای نرم افزار آپدیت نسخه جدیدی منتشر شده است. این نسخه دانلود و جایگزین خواهد شد.\r\n");
-                wcupdater.DownloadFile("https://raw.githubusercontent.com/example-owner/AppsUpdate/main/updater.exe", "NewUpdater");
+                wcupdater.DownloadFile(ConfigurationManager.AppSettings["UpdateUrl"] + "updater.exe", "NewUpdater");
                 if (txtContent[3] == Get_File_Hash("NewUpdater"))
                 {
                     if (File.Exists("Updater.old"))

@@ -1,21 +1,188 @@
+using System;
+using System.Configuration;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Security.Cryptography;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using updater;
 using Xunit;
 
 namespace tests
 {
-    public class Form1Tests
+    // Each test runs in a new folder holding updater.exe and the Amouzesh stand-in as Amouzesh.exe,
+    // against an HttpListener at UpdateUrl that serves the files of HostDir.
+    public class Form1Tests : IDisposable
     {
+        static readonly string Build = AppDomain.CurrentDomain.BaseDirectory;
+        static readonly string HostDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        static readonly byte[] Release = File.ReadAllBytes(Path.Combine(Build, "Amouzesh.exe"));
+        static readonly HttpListener Listener = new HttpListener();
+        private readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        private readonly Form1 form = new Form1();
+
+        static Form1Tests()
+        {
+            File.WriteAllBytes(Path.Combine(HostDir, "Release.exe"), Release);
+            Listener.Prefixes.Add(ConfigurationManager.AppSettings["UpdateUrl"]);
+            Listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        static void Serve()
+        {
+            while (true)
+            {
+                var context = Listener.GetContext();
+                var path = Path.Combine(HostDir, context.Request.Url.AbsolutePath.TrimStart('/'));
+                if (File.Exists(path))
+                {
+                    var bytes = File.ReadAllBytes(path);
+                    context.Response.ContentLength64 = bytes.Length;
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                }
+                else
+                {
+                    context.Response.StatusCode = 404;
+                }
+                context.Response.Close();
+            }
+        }
+
+        public Form1Tests()
+        {
+            Directory.SetCurrentDirectory(folder);
+            File.Copy(Path.Combine(Build, "updater.exe"), "updater.exe");
+            File.Copy(Path.Combine(Build, "Amouzesh.exe"), "Amouzesh.exe");
+            form.Show();
+        }
+
+        public void Dispose()
+        {
+            form.Dispose();
+            Directory.Delete(folder, true);
+        }
+
+        static string Hash(byte[] bytes)
+        {
+            return BitConverter.ToString(new SHA1Managed().ComputeHash(bytes)).Replace("-", "");
+        }
+
+        static void Host(params string[] amUp)
+        {
+            File.WriteAllLines(Path.Combine(HostDir, "AmUp"), amUp);
+        }
+
+        private string Log
+        {
+            get { return form.Controls["txtLog"].Text; }
+        }
+
+        private void Press(string button)
+        {
+            ((Button)form.Controls[button]).PerformClick();
+        }
+
+        // Async download results arrive through the message loop.
+        private void PumpUntilLogHas(string text)
+        {
+            for (var watch = Stopwatch.StartNew(); !Log.Contains(text) && watch.ElapsedMilliseconds < 10000; Thread.Sleep(10))
+            {
+                Application.DoEvents();
+            }
+            Assert.Contains(text, Log);
+        }
+
+        // A started exe runs shortly as "mono <file>": watch the running processes for it.
+        static Task<bool> Started(string file)
+        {
+            return Task.Run(() => Runs(file));
+        }
+
+        static bool Runs(string file)
+        {
+            for (var watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < 5000; Thread.Sleep(1))
+            {
+                foreach (var process in Directory.GetDirectories("/proc"))
+                {
+                    try
+                    {
+                        if (File.ReadAllText(process + "/cmdline").Contains(file))
+                        {
+                            return true;
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        // the process ended meanwhile
+                    }
+                }
+            }
+            return false;
+        }
+
         [Fact]
         public void StartShowsCheckEnabledAndGetUpdateDisabled()
         {
-            using (var form = new Form1())
-            {
-                form.Show();
-                Assert.True(form.Controls["btnCheckForUpdate"].Enabled);
-                Assert.False(form.Controls["btnGetUpdate"].Enabled);
-                Assert.False(form.Controls["pbUpdate"].Visible);
-            }
+            Assert.True(form.Controls["btnCheckForUpdate"].Enabled);
+            Assert.False(form.Controls["btnGetUpdate"].Enabled);
+            Assert.False(form.Controls["pbUpdate"].Visible);
+        }
+
+        [Fact]
+        public void CheckComparesInstalledVersionWithHost()
+        {
+            Host();
+            Press("btnCheckForUpdate");
+            Assert.Contains("اطلاعات دریافتی معتبر نیست", Log);
+
+            Host("1.0.0.0", Hash(Release), "1.0.0.0");
+            Press("btnCheckForUpdate");
+            Assert.Contains("نسخه در حال استفاده به روز می باشد", Log);
+            Assert.False(form.Controls["btnGetUpdate"].Enabled);
+
+            Host("1.2.0.0", Hash(Release), "1.0.0.0");
+            Press("btnCheckForUpdate");
+            Assert.Contains("1.0.0.0", Log);
+            Assert.Contains("1.2.0.0", Log);
+            Assert.True(form.Controls["btnGetUpdate"].Enabled);
+        }
+
+        [Fact]
+        public void GetUpdateDownloadsChecksAndStartsRelease()
+        {
+            Host("1.2.0.0", Hash(Release), "1.0.0.0");
+            Press("btnCheckForUpdate");
+            var started = Started("Amouzesh_Update.exe");
+            Press("btnGetUpdate");
+            PumpUntilLogHas("صحت فایل تایید شد");
+            Assert.Equal(Release, File.ReadAllBytes("Amouzesh_Update.exe"));
+            var progress = (ProgressBar)form.Controls["pbUpdate"];
+            Assert.Equal(progress.Maximum, progress.Value);
+            Assert.True(started.Result);
+        }
+
+        [Fact]
+        public void SecondTryAfterInvalidDownloadReportsOnce()
+        {
+            const string invalid = "فایل دانلود شده نامعتبر است";
+            Host("1.2.0.0", "NOT THE HASH", "1.0.0.0");
+            Press("btnCheckForUpdate");
+            Press("btnGetUpdate");
+            PumpUntilLogHas(invalid);
+            Press("btnCheckForUpdate");
+            Press("btnGetUpdate");
+            PumpUntilLogHas(invalid);
+            Assert.Equal(2, Log.Split(new[] { invalid }, StringSplitOptions.None).Length);
+        }
+
+        [Fact]
+        public void ExitClosesTheForm()
+        {
+            Press("btnExit");
+            Assert.True(form.IsDisposed);
         }
     }
 }
