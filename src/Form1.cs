@@ -154,8 +154,8 @@ namespace updater
                         File.Delete("Updater.old");
                     }
 
-                    File.Move("Updater.exe", "Updater.old");
-                    File.Copy("NewUpdater", "Updater.exe");
+                    File.Move("updater.exe", "Updater.old");
+                    File.Copy("NewUpdater", "updater.exe");
 
                     this.Hide();
                     Application.Restart();

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -176,6 +177,25 @@ namespace tests
             Press("btnGetUpdate");
             PumpUntilLogHas(invalid);
             Assert.Equal(2, Log.Split(new[] { invalid }, StringSplitOptions.None).Length);
+        }
+
+        [Fact]
+        public void CheckReplacesUpdaterOnlyWithValidNewerOne()
+        {
+            var installed = File.ReadAllBytes("updater.exe");
+            var newer = Encoding.ASCII.GetBytes("newer updater");
+            File.WriteAllBytes(Path.Combine(HostDir, "updater.exe"), newer);
+
+            Host("1.0.0.0", Hash(Release), "1.1.0.0", "NOT THE HASH");
+            Press("btnCheckForUpdate");
+            Assert.False(File.Exists("NewUpdater"));
+            Assert.Equal(installed, File.ReadAllBytes("updater.exe"));
+
+            Host("1.0.0.0", Hash(Release), "1.1.0.0", Hash(newer));
+            // The test host has no entry assembly to restart.
+            Assert.Throws<NotSupportedException>(() => Press("btnCheckForUpdate"));
+            Assert.Equal(newer, File.ReadAllBytes("updater.exe"));
+            Assert.Equal(installed, File.ReadAllBytes("Updater.old"));
         }
 
         [Fact]
