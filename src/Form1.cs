@@ -186,7 +186,7 @@ namespace updater
                         txtLog.AppendText("\r\nفایل دانلود شده معتبر نیست.\r\nلطفاً جهت دانلود از اینترنت اقدام نمایید.");
                         GC.Collect();
                         GC.WaitForPendingFinalizers();
-                        File.Delete(Application.StartupPath + "\\Amouzesh_Update.exe");
+                        File.Delete("Amouzesh_Update.exe");
                         btnGetUpdate.Enabled = true;
                     }
 

@@ -199,6 +199,24 @@ namespace tests
         }
 
         [Fact]
+        public void CheckInstallsOnlyValidEarlierDownload()
+        {
+            Host("1.2.0.0", Hash(Release), "1.0.0.0");
+            File.WriteAllText("Amouzesh_Update.exe", "not the release");
+            Press("btnCheckForUpdate");
+            Assert.Contains("فایل دانلود شده معتبر نیست", Log);
+            Assert.False(File.Exists("Amouzesh_Update.exe"));
+            Assert.True(form.Controls["btnGetUpdate"].Enabled);
+
+            File.WriteAllBytes("Amouzesh_Update.exe", Release);
+            var started = Started("Amouzesh_Update.exe");
+            Press("btnCheckForUpdate");
+            Assert.Contains("فایل آپدیت دانلود شده معتبر است", Log);
+            Assert.True(started.Result);
+            Assert.False(form.Controls["btnGetUpdate"].Enabled);
+        }
+
+        [Fact]
         public void ExitClosesTheForm()
         {
             Press("btnExit");
