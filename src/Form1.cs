@@ -39,6 +39,13 @@ namespace updater
 
         private void Wc_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            if (e.Error != null || e.Cancelled)
+            {
+                btnGetUpdate.Enabled = true;
+                txtLog.AppendText("\r\nدانلود فایل با مشکل مواجه شد.\r\nلطفاً مجدداً تلاش نمایید.");
+                return;
+            }
+
             txtLog.AppendText("\r\n\r\nآپدیت دانلود شد.\r\n در حال بررسی صحت فایل .... \r\nلطفاً تا اتمام عملیات منتظر بمانید.");
             
             if (txtContent[1] == Get_File_Hash("Amouzesh_Update.exe"))
@@ -112,7 +119,14 @@ namespace updater
             ServicePointManager.Expect100Continue = true;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-            myWebClient.DownloadFile(ConfigurationManager.AppSettings["UpdateUrl"] + "AmUp", "VerInfo.txt");
+            try
+            {
+                myWebClient.DownloadFile(ConfigurationManager.AppSettings["UpdateUrl"] + "AmUp", "VerInfo.txt");
+            }
+            catch (WebException)
+            {
+                File.Delete("VerInfo.txt");
+            }
 
             FileInfo fi = new FileInfo("VerInfo.txt");
             if(!fi.Exists || !(fi.Length > 0))
@@ -146,8 +160,15 @@ namespace updater
                 ServicePointManager.Expect100Continue = true;
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 txtLog.AppendText("\r\nبرای نرم افزار آپدیت نسخه جدیدی منتشر شده است. این نسخه دانلود و جایگزین خواهد شد.\r\n");
-                wcupdater.DownloadFile(ConfigurationManager.AppSettings["UpdateUrl"] + "updater.exe", "NewUpdater");
-                if (txtContent[3] == Get_File_Hash("NewUpdater"))
+                try
+                {
+                    wcupdater.DownloadFile(ConfigurationManager.AppSettings["UpdateUrl"] + "updater.exe", "NewUpdater");
+                }
+                catch (WebException)
+                {
+                    txtLog.AppendText("\r\nدانلود فایل با مشکل مواجه شد.\r\n");
+                }
+                if (File.Exists("NewUpdater") && txtContent[3] == Get_File_Hash("NewUpdater"))
                 {
                     if (File.Exists("Updater.old"))
                     {

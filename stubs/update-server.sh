@@ -1,8 +1,5 @@
 #!/bin/bash
-# Stand-in for the update host, a plain static file host. Usage: stubs/update-server.sh DIR PORT
-# Builds the updater and the Amouzesh stand-in; lays out DIR/install (updater.exe pointed at
-# http://127.0.0.1:PORT/, Amouzesh.exe 1.0.0.0) and DIR/server (Release.exe: Amouzesh 1.2.0.0,
-# updater.exe, AmUp); then serves DIR/server on 127.0.0.1:PORT.
+# Stand-in for the update host, a plain static file host (see README). Usage: stubs/update-server.sh DIR PORT
 set -e
 DIR=$(realpath -m "$1"); PORT=$2; ROOT=$(dirname "$0")/..
 mkdir -p "$DIR/install" "$DIR/server"

@@ -13,8 +13,7 @@ using Xunit;
 
 namespace tests
 {
-    // Each test runs in a new folder holding updater.exe and the Amouzesh stand-in as Amouzesh.exe,
-    // against an HttpListener at UpdateUrl that serves the files of HostDir.
+    // Each test runs in its own folder (updater.exe, Amouzesh.exe) against an HttpListener serving HostDir.
     public class Form1Tests : IDisposable
     {
         static readonly string Build = AppDomain.CurrentDomain.BaseDirectory;
@@ -97,11 +96,6 @@ namespace tests
         }
 
         // A started exe runs shortly as "mono <file>": watch the running processes for it.
-        static Task<bool> Started(string file)
-        {
-            return Task.Run(() => Runs(file));
-        }
-
         static bool Runs(string file)
         {
             for (var watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < 5000; Thread.Sleep(1))
@@ -149,6 +143,10 @@ namespace tests
             Assert.Contains("1.0.0.0", Log);
             Assert.Contains("1.2.0.0", Log);
             Assert.True(form.Controls["btnGetUpdate"].Enabled);
+
+            File.Delete(Path.Combine(HostDir, "AmUp"));
+            Press("btnCheckForUpdate");
+            Assert.Contains("اطلاعات دریافتی معتبر نیست", Log);
         }
 
         [Fact]
@@ -156,7 +154,12 @@ namespace tests
         {
             Host("1.2.0.0", Hash(Release), "1.0.0.0");
             Press("btnCheckForUpdate");
-            var started = Started("Amouzesh_Update.exe");
+            File.Delete(Path.Combine(HostDir, "Release.exe"));
+            Press("btnGetUpdate");
+            PumpUntilLogHas("دانلود فایل با مشکل مواجه شد");
+
+            File.WriteAllBytes(Path.Combine(HostDir, "Release.exe"), Release);
+            var started = Task.Run(() => Runs("Amouzesh_Update.exe"));
             Press("btnGetUpdate");
             PumpUntilLogHas("صحت فایل تایید شد");
             Assert.Equal(Release, File.ReadAllBytes("Amouzesh_Update.exe"));
@@ -184,9 +187,11 @@ namespace tests
         {
             var installed = File.ReadAllBytes("updater.exe");
             var newer = Encoding.ASCII.GetBytes("newer updater");
-            File.WriteAllBytes(Path.Combine(HostDir, "updater.exe"), newer);
-
             Host("1.0.0.0", Hash(Release), "1.1.0.0", "NOT THE HASH");
+            Press("btnCheckForUpdate");
+            Assert.Contains("دانلود فایل با مشکل مواجه شد", Log);
+
+            File.WriteAllBytes(Path.Combine(HostDir, "updater.exe"), newer);
             Press("btnCheckForUpdate");
             Assert.False(File.Exists("NewUpdater"));
             Assert.Equal(installed, File.ReadAllBytes("updater.exe"));
@@ -209,7 +214,7 @@ namespace tests
             Assert.True(form.Controls["btnGetUpdate"].Enabled);
 
             File.WriteAllBytes("Amouzesh_Update.exe", Release);
-            var started = Started("Amouzesh_Update.exe");
+            var started = Task.Run(() => Runs("Amouzesh_Update.exe"));
             Press("btnCheckForUpdate");
             Assert.Contains("فایل آپدیت دانلود شده معتبر است", Log);
             Assert.True(started.Result);

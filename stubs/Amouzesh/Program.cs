@@ -1,6 +1,5 @@
-// Stand-in for Amouzesh, the program this updater keeps current (Amouzesh.exe beside the updater,
-// Release.exe on the update host). It prints "Amouzesh <its file version>" and exits; the version
-// comes from the build (-p:Version=).
+// Stand-in for Amouzesh, the program this updater keeps current: prints "Amouzesh <its file version>"
+// (set by the build, -p:Version=) and exits.
 using System;
 using System.Diagnostics;
 using System.Reflection;
