@@ -33,7 +33,7 @@ namespace updater
             ServicePointManager.Expect100Continue = true;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-            wc.DownloadFileAsync(new System.Uri(ConfigurationManager.AppSettings["UpdateUrl"] + "Release.exe"),"Amouzesh_Update.exe");
+            wc.DownloadFileAsync(new Uri(ConfigurationManager.AppSettings["UpdateUrl"] + "Release.exe"),"Amouzesh_Update.exe");
 
         }
 
@@ -114,7 +114,7 @@ namespace updater
             
             txtLog.Text += "دریافت اطلاعات از اینترنت\r\n";
 
-            System.Net.WebClient myWebClient = new System.Net.WebClient();
+            WebClient myWebClient = new WebClient();
 
             ServicePointManager.Expect100Continue = true;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -137,22 +137,22 @@ namespace updater
 
             txtLog.AppendText("بررسی اطلاعات دریافتی و تطبیق با نسخه جاری ...\r\n");
 
-            txtContent = System.IO.File.ReadAllLines("VerInfo.txt");
+            txtContent = File.ReadAllLines("VerInfo.txt");
             serverVersion = txtContent[0];
             newVerHash = txtContent[2];
 
             
             FileVersionInfo fvi = FileVersionInfo.GetVersionInfo("Amouzesh.exe");
-            installedUpater = FileVersionInfo.GetVersionInfo("updater.exe").FileVersion.ToString();            
-            currVerHash = fvi.FileVersion.ToString();
+            installedUpater = FileVersionInfo.GetVersionInfo("updater.exe").FileVersion;            
+            currVerHash = fvi.FileVersion;
 
             txtLog.Text += "نسخه نرم\u200Cافزار فعلی : " + currVerHash + "\r\n";
             txtLog.Text += "نسخه نرم\u200Cافزار سرور : " + serverVersion + "\r\n";
             
-            System.Version installedVer = new Version(currVerHash);
-            System.Version serverVer = new Version(serverVersion);
-            System.Version serverNewHash = new Version(newVerHash);
-            System.Version installedUpdateVer = new Version(installedUpater);
+            Version installedVer = new Version(currVerHash);
+            Version serverVer = new Version(serverVersion);
+            Version serverNewHash = new Version(newVerHash);
+            Version installedUpdateVer = new Version(installedUpater);
 
             if (installedUpdateVer.CompareTo(serverNewHash) < 0)
             {
