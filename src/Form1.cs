@@ -195,8 +195,7 @@ namespace updater
                 if (File.Exists("Amouzesh_Update.exe"))
                 {
                     txtLog.AppendText("\r\nیک نسخه از فایل آپدیت روی سیستم شما موجود می باشد\r\nبررسی صحت فایل موجود ...");
-                    currVerHash = Get_File_Hash("Amouzesh_Update.exe");
-                    if (txtContent[1] == currVerHash)
+                    if (txtContent[1] == Get_File_Hash("Amouzesh_Update.exe"))
                     {
                         txtLog.AppendText("\r\nفایل آپدیت دانلود شده معتبر است.\r\nلطفاً تا پایان بروزرسانی منتظر بمانید.");
                         btnGetUpdate.Enabled = false;
