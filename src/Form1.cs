@@ -108,9 +108,9 @@ namespace updater
             pbUpdate.Value = 0;
             
             string serverVersion = "";
-            string newVerHash = "";
-            string installedUpater = "";
-            String currVerHash = "";
+            string serverUpdaterVersion = "";
+            string installedUpdaterVersion = "";
+            string installedVersion = "";
             
             txtLog.Text += "دریافت اطلاعات از اینترنت\r\n";
 
@@ -139,22 +139,22 @@ namespace updater
 
             txtContent = File.ReadAllLines("VerInfo.txt");
             serverVersion = txtContent[0];
-            newVerHash = txtContent[2];
+            serverUpdaterVersion = txtContent[2];
 
             
             FileVersionInfo fvi = FileVersionInfo.GetVersionInfo("Amouzesh.exe");
-            installedUpater = FileVersionInfo.GetVersionInfo("updater.exe").FileVersion;            
-            currVerHash = fvi.FileVersion;
+            installedUpdaterVersion = FileVersionInfo.GetVersionInfo("updater.exe").FileVersion;
+            installedVersion = fvi.FileVersion;
 
-            txtLog.Text += "نسخه نرم\u200Cافزار فعلی : " + currVerHash + "\r\n";
+            txtLog.Text += "نسخه نرم\u200Cافزار فعلی : " + installedVersion + "\r\n";
             txtLog.Text += "نسخه نرم\u200Cافزار سرور : " + serverVersion + "\r\n";
             
-            Version installedVer = new Version(currVerHash);
+            Version installedVer = new Version(installedVersion);
             Version serverVer = new Version(serverVersion);
-            Version serverNewHash = new Version(newVerHash);
-            Version installedUpdateVer = new Version(installedUpater);
+            Version serverUpdaterVer = new Version(serverUpdaterVersion);
+            Version installedUpdaterVer = new Version(installedUpdaterVersion);
 
-            if (installedUpdateVer.CompareTo(serverNewHash) < 0)
+            if (installedUpdaterVer.CompareTo(serverUpdaterVer) < 0)
             {
                 WebClient wcupdater = new WebClient();
                 ServicePointManager.Expect100Continue = true;
